@@ -1,8 +1,9 @@
+using System;
 using System.Collections.Generic;
 
 internal static class Catalog
 {
-    internal const string WebUrl = "https://belrotor.com";
+    internal static readonly string WebUrl = Environment.GetEnvironmentVariable("CHECKER_WEB_URL") ?? "https://belrotor.com";
 
     internal static readonly Dictionary<string, string> Details = new Dictionary<string, string> {
         {"visa", "El pago se completaría."},

@@ -32,7 +32,7 @@ internal sealed class Checker : Form
         handler.AllowAutoRedirect = false;
         return new HttpClient(handler)
         {
-            BaseAddress = new Uri("https://belrotor.com"),
+            BaseAddress = new Uri(Catalog.WebUrl),
             Timeout = TimeSpan.FromSeconds(15)
         };
     }
@@ -81,7 +81,8 @@ internal sealed class Checker : Form
         using (var source = Image.FromStream(stream))
         {
             var logo = new PictureBox { Image = new Bitmap(source), SizeMode = PictureBoxSizeMode.Zoom, Width = 244, Dock = DockStyle.Left, AccessibleName = "Black KardX" };
-            logo.Disposed += delegate { logo.Image.Dispose(); };
+            var image = logo.Image;
+            logo.Disposed += delegate { image.Dispose(); };
             header.Controls.Add(logo, 0, 0);
         }
         header.Controls.Add(logout, 1, 0);
@@ -319,4 +320,12 @@ internal sealed class Checker : Form
     private sealed class AccountPacks { public string name { get; set; } public Pack[] claimedPacks { get; set; } }
     private sealed class Pack { public string name { get; set; } public Card[] cards { get; set; } }
     private sealed class Card { public string scenarioId { get; set; } public string name { get; set; } public string number { get; set; } public string expiry { get; set; } public string cvc { get; set; } public string outcome { get; set; } }
+    private sealed class Scenario
+    {
+        private readonly string label;
+        public Scenario(string label, string outcome, string detail) { this.label = label; Outcome = outcome; Detail = detail; }
+        public string Outcome { get; }
+        public string Detail { get; }
+        public override string ToString() { return label; }
+    }
 }

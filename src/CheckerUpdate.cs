@@ -77,7 +77,11 @@ internal static class CheckerUpdate
             try
             {
                 using (var process = System.Diagnostics.Process.GetProcessById(pid))
-                    if (!process.WaitForExit(15000)) throw new IOException("Cierra la versión anterior e inténtalo de nuevo.");
+                    for (var waited = 0; !process.HasExited; waited += 100)
+                    {
+                        if (waited >= 15000) throw new IOException("Cierra la versión anterior e inténtalo de nuevo.");
+                        System.Threading.Thread.Sleep(100);
+                    }
             }
             catch (ArgumentException) { }
             File.Copy(executable, staged);
