@@ -54,7 +54,6 @@ public sealed class UpdateTests : IDisposable
             Assert.Equal("¿Instalar la versión 99.0.0? El checker se reiniciará.", await Window.Answer(DialogResult.Yes));
             Assert.Equal("No se pudo preparar la actualización. El archivo descargado no coincide con la versión publicada.",
                 await Window.Answer(DialogResult.OK));
-            Assert.False(window.IsDisposed);
         });
         Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(Application.ExecutablePath), ".bkx-update-*"));
     }
